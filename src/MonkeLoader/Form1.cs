@@ -46,6 +46,7 @@ namespace MonkeLoader
             statusLabel.Text = "Scanning for DLLs...";
             scanProgress.Visible = true;
             cancelButton.Visible = true;
+            scanButton.Enabled = false;
 
             cts = new CancellationTokenSource();
             try
@@ -87,6 +88,7 @@ namespace MonkeLoader
             {
                 scanProgress.Visible = false;
                 cancelButton.Visible = false;
+                scanButton.Enabled = true;
                 cts = null;
             }
         }

@@ -40,12 +40,18 @@ namespace MonkeLoader
         {
             Find<Button>("scanButton").PerformClick();
             WaitUntil(() => List.Items.Count > 0 && Status == "Scanning for DLLs...");
+            int listed = List.Items.Count;
+
+            // A second click while scanning starts no second scan that Cancel could not stop.
+            Find<Button>("scanButton").PerformClick();
+            Assert.Equal(listed, List.Items.Count);
 
             Find<Button>("cancelButton").PerformClick();
             WaitUntil(() => Status == "Scan canceled.");
 
             Assert.All(List.Items.Cast<string>(), row => Assert.EndsWith(".dll", row));
             Assert.False(Find<Button>("cancelButton").Visible);
+            Assert.True(Find<Button>("scanButton").Enabled);
         }
 
         [Fact]
